@@ -424,7 +424,6 @@ namespace RE3DotNet_CC
             var bytes = BitConverter.GetBytes(raw);
             float angle = BitConverter.ToSingle(bytes, 0);
             angle = InvertAngleValue(angle);
-            angle = InvertAngleValue(angle);
             Buffer.BlockCopy(BitConverter.GetBytes(angle), 0, bytes, 0, 4);
             return BitConverter.ToUInt64(bytes, 0);
         }
