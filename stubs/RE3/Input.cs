@@ -34,15 +34,6 @@ namespace offline
             var address = PluginHost.AddressOf(LStick);
             return (InputSystem.AnalogStick)ManagedObject.ToManagedObject(PluginHost.RunPost(typeof(InputUnit), "get_LStick", address)).As<object>();
         }
-
-        /// <summary>Whether the stick angle (radians, 0 = front) points to the front half.</summary>
-        public bool isFront(float angle)
-        {
-            Span<ulong> args = stackalloc ulong[] { 0, PluginHost.AddressOf(this), BitConverter.SingleToUInt32Bits(angle) };
-            PluginHost.RunPre(typeof(InputUnit), nameof(isFront), args);
-            angle = BitConverter.UInt32BitsToSingle((uint)args[2]);
-            return MathF.Cos(angle) > 0;
-        }
     }
 }
 
@@ -54,27 +45,13 @@ namespace offline.InputSystem
         public via.vec2 RawAxis { get; set; } = via.vec2.Of(0, 0);
         public via.vec2 AxisOld { get; set; } = via.vec2.Of(0, 0);
         public via.vec3 Direction { get; set; } = via.vec3.Of(0, 0, 0);
-        public float Angle { get; set; }
-
-        public via.vec2 ReadAxis() => via.vec2.Unpack(PluginHost.RunPost(typeof(AnalogStick), "get_Axis", Axis.Pack()));
-
-        public float ReadAngle() =>
-            BitConverter.UInt32BitsToSingle((uint)PluginHost.RunPost(typeof(AnalogStick), "get_Angle", BitConverter.SingleToUInt32Bits(Angle)));
     }
 }
 
 namespace via.hid
 {
+    /// <summary>Only named by the plug-in's keyboard hooks.</summary>
     public class KeyboardDevice
     {
-        public readonly HashSet<int> Held = new();
-
-        public bool isDown(int key)
-        {
-            Span<ulong> args = stackalloc ulong[] { 0, PluginHost.AddressOf(this), (ulong)key };
-            if (PluginHost.RunPre(typeof(KeyboardDevice), nameof(isDown), args) == PreHookResult.Skip)
-                return false;
-            return Held.Contains((int)args[2]);
-        }
     }
 }
