@@ -3,6 +3,7 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.Json;
 using RE3DotNet_CC;
 
@@ -30,11 +31,11 @@ public sealed class CrowdControlApp : IDisposable
         return true;
     }
 
-    public void Send(CCRequest request)
+    /// <summary>Sends one message (JSON text), zero-terminated.</summary>
+    public void Send(string message)
     {
         var stream = _client.GetStream();
-        stream.Write(JsonSerializer.SerializeToUtf8Bytes(request));
-        stream.WriteByte(0);
+        stream.Write(Encoding.UTF8.GetBytes(message + "\0"));
     }
 
     public bool TryReceive(out CCResponse response) => _responses.TryDequeue(out response);

@@ -1,6 +1,7 @@
 // Stand-in for REFramework.NET's host running the game: builds the game stand-in's world, loads
 // the plug-in as REFramework.NET does (entry point, per-frame callback, method hooks) and runs
 // frames: the game's update, the plug-in's callback, the game's input polls through the hooks.
+using System.Text.Json;
 using RE3;
 using RE3DotNet_CC;
 using REFrameworkNET;
@@ -43,7 +44,7 @@ public sealed class GameRun : IDisposable
     public CCResponse Request(string code, int duration = 0, Action<CCResponse> onOther = null)
     {
         int id = ++_nextId;
-        App.Send(new CCRequest { Id = id, Code = code, Viewer = "host", Type = 1, Duration = duration });
+        App.Send(JsonSerializer.Serialize(new CCRequest { Id = id, Code = code, Viewer = "host", Type = 1, Duration = duration }));
         return FramesUntil(r => r.Id == id && r.Status < CCResponse.RESULT_PAUSED, onOther, TimeSpan.FromSeconds(10))
             ?? throw new TimeoutException($"No answer to {code}");
     }

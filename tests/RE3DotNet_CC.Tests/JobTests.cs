@@ -241,6 +241,17 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
+    public void Client_ReadsEachZeroTerminatedRequest_SkippingBadJsonAndOtherTypes()
+    {
+        _run.App.Send("{not json");
+        _run.App.Send("{\"id\":41,\"code\":\"hurt\",\"type\":1}\0{\"id\":42,\"code\":\"hurt\",\"type\":2}\0{\"id\":43,\"code\":\"hurt\",\"type\":1}");
+        var ids = new List<int>();
+        Assert.NotNull(_run.FramesUntil(r => { ids.Add(r.Id); return r.Id == 43; }, null, TimeSpan.FromSeconds(5)));
+        Assert.Equal(new[] { 41, 43 }, ids);
+        Assert.Equal(600, World.PlayerHitPoint.CurrentHitPoint);
+    }
+
+    [Fact]
     public void Connection_IsTakenUpAgainAfterTheAppGoesAway()
     {
         _run.App.Drop();

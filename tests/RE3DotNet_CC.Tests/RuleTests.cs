@@ -128,7 +128,7 @@ public sealed class RuleTests
     }
 
     [Fact]
-    public void EnemySize_RestoresWhilePaused_AndWaitsTwoSecondsBeforeResuming()
+    public void EnemySize_RestoresWhilePaused_WaitsTwoSecondsBeforeResuming_AndRestoresLateAfterAResumedEnd()
     {
         var enemy = _world.EnemyManager.ActiveEnemyList[0].GameObject.Transform;
         Assert.True(_state.StartEnemySize(2.0f, 10000, true));
@@ -142,9 +142,12 @@ public sealed class RuleTests
         Assert.True(_state.UpdateEnemySize(1.5f, true, out _, out var resumed));
         Assert.False(resumed);
         _state.UpdateEnemySize(1.5f, true, out _, out _);
-        Assert.True(_state.UpdateEnemySize(0.1f, true, out _, out resumed));
+        Assert.False(_state.UpdateEnemySize(20f, true, out _, out resumed));
         Assert.True(resumed);
         Assert.Equal(2f, enemy.LocalScale.x);
+        Thread.Sleep(2100);
+        _state.Update();
+        Assert.Equal(1f, enemy.LocalScale.x);
     }
 
     [Fact]
