@@ -620,7 +620,10 @@ namespace RE3DotNet_CC
                                 {
                                     LogInfo("GameState: Poison/damage tick set dead flags; continuing kill sequence");
                                 }
-                                LogInfo("GameState: Poison/damage tick ran but player is still alive; continuing kill sequence");
+                                else
+                                {
+                                    LogInfo("GameState: Poison/damage tick ran but player is still alive; continuing kill sequence");
+                                }
                             }
 
                             // DamageParamEvent path
@@ -795,9 +798,9 @@ namespace RE3DotNet_CC
                             LogInfo($"GameState: Could not check/disable invincibility flags for damage - {invEx.Message}");
                         }
                         
-                        // Use addDamage with negative value to reduce health
-                        LogInfo($"GameState: Using addDamage({-damageAmount}) to damage player");
-                        hitPointController.Call("addDamage", -damageAmount);
+                        // Use addDamage with the damage amount to reduce health
+                        LogInfo($"GameState: Using addDamage({damageAmount}) to damage player");
+                        hitPointController.Call("addDamage", damageAmount);
 
                         // Verify the damage was applied correctly
                         var verifyHealth = hitPointController.Call("get_CurrentHitPoint");

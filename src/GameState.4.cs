@@ -576,10 +576,10 @@ namespace RE3DotNet_CC {
                     }
                     catch { }
                     
-                    // Mark the successful adjustment
-                    if (!_cameraHeightAdjustmentLogged)
+                    // A successful adjustment lets the missing-camera warning be logged again
+                    if (_cameraHeightAdjustmentLogged)
                     {
-                        _cameraHeightAdjustmentLogged = true;
+                        _cameraHeightAdjustmentLogged = false;
                     }
                 }
                 catch (Exception ex)

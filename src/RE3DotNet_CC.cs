@@ -99,6 +99,7 @@ namespace RE3DotNet_CC
         static int _mergeKeyCount;
         static bool _loggedIsFrontAngle;
         static bool _loggedAnalogAngle;
+        static readonly HashSet<ulong> _invertedSticks = new();
 
         public static void EnableInvert(int durationMs)
         {
@@ -122,6 +123,8 @@ namespace RE3DotNet_CC
                 return;
             }
 
+            // The game refreshes its sticks each frame, so each may be inverted in place once again.
+            _invertedSticks.Clear();
             var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             // After switching off, this Tick still falls through, so one last counter report can
             // be printed.
@@ -264,10 +267,14 @@ namespace RE3DotNet_CC
             InvertAnalogStick(retval);
         }
 
+        /// <summary>
+        /// These getters leave their value alone in a frame in which a stick was inverted in place,
+        /// so that its fields are not inverted back.
+        /// </summary>
         [MethodHook(typeof(offline.InputSystem.AnalogStick), "get_Axis", MethodHookType.Post)]
         public static void PostAnalogStickAxis(ref ulong retval)
         {
-            if (!_invertActive)
+            if (!_invertActive || _invertedSticks.Count > 0)
                 return;
 
             _analogAxisCount++;
@@ -277,7 +284,7 @@ namespace RE3DotNet_CC
         [MethodHook(typeof(offline.InputSystem.AnalogStick), "get_RawAxis", MethodHookType.Post)]
         public static void PostAnalogStickRawAxis(ref ulong retval)
         {
-            if (!_invertActive)
+            if (!_invertActive || _invertedSticks.Count > 0)
                 return;
 
             _analogRawAxisCount++;
@@ -287,7 +294,7 @@ namespace RE3DotNet_CC
         [MethodHook(typeof(offline.InputSystem.AnalogStick), "get_AxisOld", MethodHookType.Post)]
         public static void PostAnalogStickAxisOld(ref ulong retval)
         {
-            if (!_invertActive)
+            if (!_invertActive || _invertedSticks.Count > 0)
                 return;
 
             _analogAxisOldCount++;
@@ -324,7 +331,7 @@ namespace RE3DotNet_CC
         [MethodHook(typeof(offline.InputSystem.AnalogStick), "get_Direction", MethodHookType.Post)]
         public static void PostAnalogStickDirection(ref ulong retval)
         {
-            if (!_invertActive)
+            if (!_invertActive || _invertedSticks.Count > 0)
                 return;
 
             _analogDirectionCount++;
@@ -535,13 +542,13 @@ namespace RE3DotNet_CC
         }
 
         /// <summary>
-        /// rawStick is a managed object, so its fields are rewritten in place and the hook's return
-        /// value is left as is.
+        /// rawStick is a managed object, so its fields are rewritten in place, once a frame, and the
+        /// hook's return value is left as is.
         /// </summary>
         static void InvertAnalogStick(ulong rawStick)
         {
             var stick = ManagedObject.ToManagedObject(rawStick);
-            if (stick is null)
+            if (stick is null || !_invertedSticks.Add(rawStick))
                 return;
 
             try

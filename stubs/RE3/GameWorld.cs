@@ -75,7 +75,7 @@ namespace RE3
             CameraTransform.Position = via.vec3.Of(player.x, player.y + 1.6f, player.z - 2f);
         }
 
-        /// <summary>The game's input polls, through the hooks: W held and the stick pushed.</summary>
+        /// <summary>The game's input polls, through the hooks: W held and the stick pushed, the stick read twice.</summary>
         public void PollInput()
         {
             MergeDevice.HeldKeys.Clear();
@@ -83,7 +83,8 @@ namespace RE3
             MergeDevice.AxisL = PushedStick;
             InputUnit.LStick.Axis = PushedStick;
             var keys = (MergeDevice.getKey(KeyW) ? "W" : "") + (MergeDevice.getKey(KeyS) ? "S" : "");
-            LastInput = $"W held->{keys} stick {PushedStick}->{MergeDevice.getAxisRaw_L()} lstick->{InputUnit.ReadLStick().Axis}";
+            var stick = InputUnit.ReadLStick();
+            LastInput = $"W held->{keys} stick {PushedStick}->{MergeDevice.getAxisRaw_L()} lstick->{stick.Axis} again->{InputUnit.ReadLStick().Axis} axis->{stick.ReadAxis()}";
         }
 
         public string Summary()

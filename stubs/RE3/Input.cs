@@ -45,6 +45,10 @@ namespace offline.InputSystem
         public via.vec2 RawAxis { get; set; } = via.vec2.Of(0, 0);
         public via.vec2 AxisOld { get; set; } = via.vec2.Of(0, 0);
         public via.vec3 Direction { get; set; } = via.vec3.Of(0, 0, 0);
+
+        /// <summary>Axis as the game's get_Axis hands it out; post hooks may change it.</summary>
+        public via.vec2 ReadAxis() =>
+            via.vec2.Unpack(PluginHost.RunPost(typeof(AnalogStick), "get_Axis", Axis.Pack()));
     }
 }
 

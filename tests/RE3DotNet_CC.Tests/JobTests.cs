@@ -187,11 +187,11 @@ public sealed class JobTests : IDisposable
     {
         Assert.Equal(CCResponse.RESULT_OK, Status("invert_controls", 300));
         _run.Frame();
-        Assert.Equal("W held->S stick (0, 1)->(-0, -1) lstick->(-0, -1)", World.LastInput);
+        Assert.Equal("W held->S stick (0, 1)->(-0, -1) lstick->(-0, -1) again->(-0, -1) axis->(-0, -1)", World.LastInput);
         Thread.Sleep(350);
         _run.Frame();
         _run.Frame();
-        Assert.Equal("W held->W stick (0, 1)->(0, 1) lstick->(0, 1)", World.LastInput);
+        Assert.Equal("W held->W stick (0, 1)->(0, 1) lstick->(0, 1) again->(0, 1) axis->(0, 1)", World.LastInput);
     }
 
     [Fact]
