@@ -618,12 +618,12 @@ namespace RE3DotNet_CC
                             {
                                 if (IsPlayerDeadNow(hitPointController, _currentPlayerCondition as ManagedObject))
                                 {
-                                    LogInfo("GameState: Poison/damage tick set dead flags; continuing kill sequence");
+                                    _currentHealth = 0;
+                                    _isPlayerAlive = false;
+                                    LogInfo("GameState: Kill sequence completed via poison/damage tick");
+                                    return true;
                                 }
-                                else
-                                {
-                                    LogInfo("GameState: Poison/damage tick ran but player is still alive; continuing kill sequence");
-                                }
+                                LogInfo("GameState: Poison/damage tick ran but player is still alive; continuing kill sequence");
                             }
 
                             // DamageParamEvent path
