@@ -106,7 +106,7 @@ namespace RE3DotNet_CC
             }
 
             var matches = new List<string>();
-            var unnamedSamples = new List<string>();
+            var otherSamples = new List<string>();
             int totalInspected = 0;
             int namedCount = 0;
             foreach (var childGo in EnumerateChildGameObjectsRecursive(rootTransform, maxDepth))
@@ -135,9 +135,9 @@ namespace RE3DotNet_CC
                     if (matches.Count < maxNames)
                         matches.Add(string.IsNullOrEmpty(fullPath) ? entryLabel : $"{entryLabel} ({fullPath})");
                 }
-                else if (unnamedSamples.Count < maxNames)
+                else if (otherSamples.Count < maxNames)
                 {
-                    unnamedSamples.Add(entryLabel);
+                    otherSamples.Add(entryLabel);
                 }
             }
 
@@ -146,9 +146,9 @@ namespace RE3DotNet_CC
             {
                 LogInfo($"GameState: Accessory scan ({label}) total={totalInspected}, named={namedCount}, unnamed={unnamedCount}, matches={string.Join(", ", matches)}");
             }
-            else if (unnamedSamples.Count > 0)
+            else if (otherSamples.Count > 0)
             {
-                LogInfo($"GameState: Accessory scan ({label}) total={totalInspected}, named={namedCount}, unnamed={unnamedCount}, sample={string.Join(", ", unnamedSamples)}");
+                LogInfo($"GameState: Accessory scan ({label}) total={totalInspected}, named={namedCount}, unnamed={unnamedCount}, sample={string.Join(", ", otherSamples)}");
             }
             else
             {
@@ -840,8 +840,8 @@ namespace RE3DotNet_CC
                     return;
                 }
 
-                var typeName = gameObject.GetTypeDefinition();
-                if (typeName?.FindMethod("destroy") != null)
+                var instanceType = gameObject.GetTypeDefinition();
+                if (instanceType?.FindMethod("destroy") != null)
                     gameObject.Call("destroy");
             }
             catch

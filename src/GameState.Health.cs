@@ -70,8 +70,8 @@ namespace RE3DotNet_CC
                     return true;
                 }
 
-                var cusTypeDef = customLayer.GetTypeDefinition();
-                if (cusTypeDef?.FindMethod("applyPostEffectParam") == null)
+                var customLayerType = customLayer.GetTypeDefinition();
+                if (customLayerType?.FindMethod("applyPostEffectParam") == null)
                 {
                     LogWarning("GameState: CustomLayer applyPostEffectParam not available");
                     return false;
@@ -81,7 +81,7 @@ namespace RE3DotNet_CC
                 // updated only after the apply call returns.
                 customLayer.Call("applyPostEffectParam", targetParam);
                 // Also set CurrentParam when available.
-                if (cusTypeDef.FindMethod("set_CurrentParam") != null)
+                if (customLayerType.FindMethod("set_CurrentParam") != null)
                     customLayer.Call("set_CurrentParam", targetParam);
 
                 _currentPostEffectParam = targetParam;

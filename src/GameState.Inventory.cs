@@ -95,25 +95,25 @@ public partial class GameState
                 return false; // No space
             }
 
-            var slot2 = GetSlotAtIndex(slotsObj, emptySlot);
-            if (slot2 == null) 
+            var newSlot = GetSlotAtIndex(slotsObj, emptySlot);
+            if (newSlot == null) 
             {
                 LogError($"GameState: Could not get slot at index {emptySlot}");
                 return false;
             }
 
             // Check if slot is actually blank before setting
-            var blankBefore = slot2.Call("get_IsBlank");
+            var blankBefore = newSlot.Call("get_IsBlank");
             bool wasBlank = blankBefore != null && Convert.ToBoolean(blankBefore);
             LogInfo($"GameState: Slot {emptySlot} isBlank before: {wasBlank}");
 
-            slot2.Call("set_ItemID", itemId);
-            slot2.Call("set_Number", amount);
+            newSlot.Call("set_ItemID", itemId);
+            newSlot.Call("set_Number", amount);
             
             // Verify the values were set correctly
-            var verifyItemId = slot2.Call("get_ItemID");
-            var verifyNumber = slot2.Call("get_Number");
-            var verifyIsBlank = slot2.Call("get_IsBlank");
+            var verifyItemId = newSlot.Call("get_ItemID");
+            var verifyNumber = newSlot.Call("get_Number");
+            var verifyIsBlank = newSlot.Call("get_IsBlank");
             
             int actualItemId = verifyItemId != null ? Convert.ToInt32(verifyItemId) : -1;
             int actualNumber = verifyNumber != null ? Convert.ToInt32(verifyNumber) : -1;
@@ -442,12 +442,12 @@ public partial class GameState
     /// wins. If none exists, or any call throws, the ammo item ID itself is returned as the bullet
     /// ID.
     /// </summary>
-    private int ResolveBulletId(ManagedObject itemManObj, int ammoItemId)
+    private int ResolveBulletId(ManagedObject inventoryManager, int ammoItemId)
     {
         try
         {
-            var itemManTypeDef = itemManObj.GetTypeDefinition();
-            if (itemManTypeDef == null) return ammoItemId;
+            var inventoryManagerType = inventoryManager.GetTypeDefinition();
+            if (inventoryManagerType == null) return ammoItemId;
 
             var candidateMethods = new[]
             {
@@ -466,10 +466,10 @@ public partial class GameState
 
             foreach (var methodName in candidateMethods)
             {
-                if (itemManTypeDef.FindMethod(methodName) == null)
+                if (inventoryManagerType.FindMethod(methodName) == null)
                     continue;
 
-                var bulletObj = itemManObj.Call(methodName, ammoItemId);
+                var bulletObj = inventoryManager.Call(methodName, ammoItemId);
                 if (bulletObj != null)
                     return Convert.ToInt32(bulletObj);
             }
@@ -823,15 +823,15 @@ public partial class GameState
         int count = 0;
 
         // Replace all healing items with first aid spray
-        if (!ItemData.HealingItems.TryGetValue("spray", out var mixedHerb)) return 0;
+        if (!ItemData.HealingItems.TryGetValue("spray", out var firstAidSpray)) return 0;
 
         var items = GetInventoryItems();
         foreach (var (slot, itemId, _) in items)
         {
             if (!ItemData.HealingItems.ContainsValue(itemId)) continue;
-            if (itemId == mixedHerb) continue;
+            if (itemId == firstAidSpray) continue;
 
-            slot.Call("set_ItemID", mixedHerb);
+            slot.Call("set_ItemID", firstAidSpray);
             slot.Call("set_Number", 1);
             count++;
         }

@@ -456,8 +456,8 @@ public partial class GameState
         {
             try
             {
-                var ct = conditionObj.GetTypeDefinition();
-                if (ct?.FindMethod("get_IsDead") != null)
+                var conditionType = conditionObj.GetTypeDefinition();
+                if (conditionType?.FindMethod("get_IsDead") != null)
                 {
                     var isDead = conditionObj.Call("get_IsDead");
                     conditionDead = isDead != null && Convert.ToBoolean(isDead);
@@ -474,8 +474,8 @@ public partial class GameState
             var pm = (_playerManager as ManagedObject) ?? API.GetManagedSingleton("offline.PlayerManager");
             if (pm != null)
             {
-                var pt = pm.GetTypeDefinition();
-                if (pt?.FindMethod("get_IsDead") != null)
+                var pmType = pm.GetTypeDefinition();
+                if (pmType?.FindMethod("get_IsDead") != null)
                 {
                     var isDead = pm.Call("get_IsDead");
                     playerManagerDead = isDead != null && Convert.ToBoolean(isDead);

@@ -97,7 +97,7 @@ namespace RE3DotNet_CC
         static int _analogDirectionCount;
         static int _keyboardDeviceCount;
         static int _mergeKeyCount;
-        static bool _loggedIsFrontAngle;
+        static bool _loggedAngleArg;
         static bool _loggedAnalogAngle;
         static readonly HashSet<ulong> _invertedSticks = new();
 
@@ -493,9 +493,9 @@ namespace RE3DotNet_CC
 
             float angle = ReadFloat(args[angleIndex]);
             // Logs only the first sampled angle per process, because the flag is never cleared.
-            if (!_loggedIsFrontAngle)
+            if (!_loggedAngleArg)
             {
-                _loggedIsFrontAngle = true;
+                _loggedAngleArg = true;
                 Logger.LogInfo($"InputHooks: sample angle arg={angle}");
             }
             angle += 3.1415927f;

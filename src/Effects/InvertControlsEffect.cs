@@ -12,9 +12,9 @@ namespace RE3DotNet_CC.Effects
         {
             // Duration is in milliseconds; zero or a negative value falls back to 15000 ms, which
             // is 15 seconds.
-            int seconds = request.Duration > 0 ? request.Duration : 15000;
-            InputHooks.EnableInvert(seconds);
-            Logger.LogInfo($"InvertControlsEffect: Inverting controls for {seconds}ms");
+            int durationMs = request.Duration > 0 ? request.Duration : 15000;
+            InputHooks.EnableInvert(durationMs);
+            Logger.LogInfo($"InvertControlsEffect: Inverting controls for {durationMs}ms");
             return Task.FromResult(CCResponse.RESULT_OK);
         }
     }
