@@ -580,23 +580,20 @@ namespace RE3DotNet_CC
                         // Invincibility flags can block damage and prevent kills
                         try
                         {
-                            var hpController = (ManagedObject)_hitPointController;
-                            var playerCondition = _currentPlayerCondition as ManagedObject;
-                            
                             // Check Invincible flag
-                            var invincibleCheck = hpController.Call("get_Invincible");
-                            var noDamageCheck = hpController.Call("get_NoDamage");
+                            var invincibleCheck = hitPointController.Call("get_Invincible");
+                            var noDamageCheck = hitPointController.Call("get_NoDamage");
                             
                             if (invincibleCheck != null && Convert.ToBoolean(invincibleCheck))
                             {
                                 LogInfo("GameState: Disabling Invincible flag");
-                                hpController.Call("set_Invincible", false);
+                                hitPointController.Call("set_Invincible", false);
                             }
                             
                             if (noDamageCheck != null && Convert.ToBoolean(noDamageCheck))
                             {
                                 LogInfo("GameState: Disabling NoDamage flag");
-                                hpController.Call("set_NoDamage", false);
+                                hitPointController.Call("set_NoDamage", false);
                             }
                         }
                         catch (Exception invEx)

@@ -154,10 +154,6 @@ public partial class GameState
                 return false;
             }
 
-            // Use InventoryManager singleton object for method calls
-            var invManObj = inventoryManager;
-            if (invManObj == null) return false;
-
             // Check if we have space in the appropriate slot
             var inventory = GetInventory();
             if (inventory != null)
@@ -206,17 +202,17 @@ public partial class GameState
             int ammoItemId = GetDefaultAmmoItemIdForWeapon(weaponKey) ?? 1;
             // The bullet ID can differ from the ammo item ID, and both are handed on. See
             // ResolveBulletId.
-            int bulletId = ResolveBulletId(invManObj, ammoItemId);
+            int bulletId = ResolveBulletId(inventoryManager, ammoItemId);
 
             // Use addAndEquipMainWeapon method
             // For grenades/flash, ammo is 1.
             if (weaponKey == "grenade" || weaponKey == "flash")
             {
-                invManObj.Call("addAndEquipMainWeapon", weaponId, 1, bulletId);
+                inventoryManager.Call("addAndEquipMainWeapon", weaponId, 1, bulletId);
             }
             else
             {
-                invManObj.Call("addAndEquipMainWeapon", weaponId, ammoAmount, bulletId);
+                inventoryManager.Call("addAndEquipMainWeapon", weaponId, ammoAmount, bulletId);
             }
             // Both calls run after the weapon has been added and swallow their own failures, so
             // they never change the result.
@@ -404,7 +400,7 @@ public partial class GameState
 
     private int? TryGetAmmoItemId(string ammoKey)
     {
-        return ItemData.AmmoItems.TryGetValue(ammoKey, out var id) ? id : (int?)null;
+        return ItemData.AmmoItems.TryGetValue(ammoKey, out var id) ? id : null;
     }
 
     /// <summary>
@@ -852,11 +848,8 @@ public partial class GameState
             if (enemyMgr == null)
                 return null;
 
-            var enemyMgrObj = enemyMgr;
-            if (enemyMgrObj == null) return null;
-
             // Get the ActiveEnemyList field
-            var enemyList = enemyMgrObj.GetField("<ActiveEnemyList>k__BackingField");
+            var enemyList = enemyMgr.GetField("<ActiveEnemyList>k__BackingField");
             if (enemyList == null) return null;
 
             var listObj = enemyList as ManagedObject;

@@ -748,12 +748,7 @@ public partial class GameState
         if (uvRet == null)
             return null;
 
-        var direct = uvRet as ManagedObject;
-        if (direct != null)
-            return direct;
-
-        var extracted = ExtractFromInvokeRet(uvRet);
-        return extracted as ManagedObject;
+        return uvRet as ManagedObject ?? ExtractFromInvokeRet(uvRet) as ManagedObject;
     }
 
     /// <summary>

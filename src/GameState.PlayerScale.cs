@@ -104,7 +104,7 @@ namespace RE3DotNet_CC {
                                     var vpos = posObj as ValueType;
                                     if (vpos != null)
                                     {
-                                        var yObj = vpos.Call("get_Item", (object)1);
+                                        var yObj = vpos.Call("get_Item", 1);
                                         if (yObj != null)
                                             _originalCameraY = Convert.ToSingle(yObj);
                                         else
@@ -894,8 +894,7 @@ namespace RE3DotNet_CC {
                             var td = API.GetTDB()?.FindType("via.Camera");
                             if (td != null)
                             {
-                                var nobj = new NativeObject(addr, td);
-                                return nobj;
+                                return new NativeObject(addr, td);
                             }
                         }
                     }

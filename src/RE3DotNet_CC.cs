@@ -29,7 +29,7 @@ namespace RE3DotNet_CC
                 yield break;
             }
 
-            var enumerator = (UnifiedObject?)null;
+            UnifiedObject? enumerator = null;
             if (getEnumerator is not null)
             {
                 enumerator = managedList.Call(getEnumerator.Name) as UnifiedObject;
@@ -515,8 +515,7 @@ namespace RE3DotNet_CC
         static ulong WriteFloat(float value)
         {
             var bytes = BitConverter.GetBytes(value);
-            uint u = BitConverter.ToUInt32(bytes, 0);
-            return u;
+            return BitConverter.ToUInt32(bytes, 0);
         }
 
         /// <summary>
