@@ -454,11 +454,11 @@ namespace RE3DotNet_CC
             else
             {
                 // Angle is in radians, add half a turn
-                angle += 3.1415927f;
+                angle += MathF.PI;
                 // Radians example: 1.0 becomes 4.1416, and 4.0 becomes 7.1416, which wraps to
                 // 0.8584.
-                if (angle > 6.283185307179586)
-                    angle -= 6.2831855f;
+                if (angle > Math.Tau)
+                    angle -= MathF.Tau;
                 return angle;
             }
         }
@@ -498,9 +498,9 @@ namespace RE3DotNet_CC
                 _loggedAngleArg = true;
                 Logger.LogInfo($"InputHooks: sample angle arg={angle}");
             }
-            angle += 3.1415927f;
-            if (angle > 6.283185307179586)
-                angle -= 6.2831855f;
+            angle += MathF.PI;
+            if (angle > Math.Tau)
+                angle -= MathF.Tau;
             // WriteFloat puts the float's bits in the low 32 bits and leaves the high bits zero.
             args[angleIndex] = WriteFloat(angle);
             return PreHookResult.Continue;

@@ -43,7 +43,7 @@ namespace RE3DotNet_CC.Effects
             if (variants.Count == 0)
             {
                 Logger.LogInfo($"{Code}: No costumes configured for {characterName}");
-                return Task.FromResult(2);
+                return Task.FromResult(CCResponse.RESULT_UNAVAILABLE);
             }
 
             // With no stored index this starts at -1, so the first pick is 0; with 3 variants,

@@ -44,12 +44,12 @@ static IEnumerable<string> ReadLines()
 
 static string Describe(int status) => status switch
 {
-    0 => "success",
-    1 => "failure",
-    2 => "unavailable",
-    3 => "retry",
-    6 => "paused",
-    7 => "resumed",
-    8 => "finished",
+    CCResponse.RESULT_OK => "success",
+    CCResponse.RESULT_FAILURE => "failure",
+    CCResponse.RESULT_UNAVAILABLE => "unavailable",
+    CCResponse.RESULT_RETRY => "retry",
+    CCResponse.RESULT_PAUSED => "paused",
+    CCResponse.RESULT_RESUMED => "resumed",
+    CCResponse.RESULT_FINISHED => "finished",
     _ => "?"
 };
